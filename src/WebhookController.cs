@@ -96,16 +96,17 @@ namespace DatevConnector.Webhook
 
                             try
                             {
-                                string response = client.Execute(request).Content;
+                                var response = client.Execute(request);
+                                if (!response.IsSuccessful) throw new WebhookException(response.StatusDescription, response.ErrorException);
                             }
-                            catch
+                            catch (Exception e)
                             {
-                                throw new WebhookException("Error processing placetel call");
+                                throw new WebhookException("Error processing placetel call", e);
                             }
                         }
-                        catch
+                        catch (Exception e)
                         {
-                            throw new WebhookException("Error setting up placetel call");
+                            throw new WebhookException("Error setting up placetel call", e);
                         }
                     }
                     else
@@ -122,17 +123,18 @@ namespace DatevConnector.Webhook
                         }
                         try
                         {
-                            client.Execute(new RestRequest());
+                            var response = client.Execute(new RestRequest());
+                            if (!response.IsSuccessful) throw new WebhookException(response.StatusDescription, response.ErrorException);
                         }
-                        catch
+                        catch (Exception e)
                         {
-                            throw new WebhookException("Error setting up webhook call");
+                            throw new WebhookException("Error setting up webhook call", e);
                         }
                     }
                 }
-                catch
+                catch (Exception e)
                 {
-                    throw new WebhookException();
+                    throw new WebhookException(e.Message, e);
                 }
             }
         }
@@ -196,8 +198,17 @@ namespace DatevConnector.Webhook
             });
             // The relay identifies the client by the auth key and the E.164 own number in the
             // query string, so PrepareConnection must run first. If parsing failed there, mytel
-            // stays empty.
-            await client.ConnectAsync(new Uri("wss://" + webhookServer + "?id=" + Uri.EscapeDataString(auth_key.ToString()) + "&mytel=" + Uri.EscapeDataString(mytel.ToString())));
+            // stays empty. Connected is reported once the handshake is done, a failure as not
+            // connected.
+            try
+            {
+                await client.ConnectAsync(new Uri("wss://" + webhookServer + "?id=" + Uri.EscapeDataString(auth_key.ToString()) + "&mytel=" + Uri.EscapeDataString(mytel.ToString())));
+                this.ConnectionState(this, new ConnectionEventArgs(true));
+            }
+            catch
+            {
+                this.ConnectionState(this, new ConnectionEventArgs(false));
+            }
         }
         private void disconnectWebsocket()
         {
@@ -207,11 +218,7 @@ namespace DatevConnector.Webhook
 
         void IPbxController.OpenConnection()
         {
-            // connectWebsocket is async void and is not awaited, so the connected state below is
-            // reported before the socket handshake finishes, and connection failures do not reach
-            // this caller.
             this.connectWebsocket();
-            this.ConnectionState(this, new ConnectionEventArgs(true));
         }
         void IPbxController.CloseConnection()
         {

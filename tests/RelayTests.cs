@@ -80,5 +80,15 @@ namespace DatevConnector.Webhook.Tests
             AssertNext("c3", CallEventState.Connected);
             pbx.CloseConnection();
         }
+
+        [Fact]
+        public void AnUnreachableRelayIsReportedAsNotConnected()
+        {
+            var controller = new WebhookController();
+            controller.PrepareConnection(id, "", "030 1234567", "DE", "localhost:8444", "", "", "", false);
+            Open(controller);
+            Assert.True(SpinWait.SpinUntil(() => states.Count > 0, 10000));
+            Assert.Equal(new[] { false }, states);
+        }
     }
 }
