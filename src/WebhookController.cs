@@ -202,7 +202,7 @@ namespace DatevConnector.Webhook
             // connected.
             try
             {
-                await client.ConnectAsync(new Uri("wss://" + webhookServer + "?id=" + Uri.EscapeDataString(auth_key.ToString()) + "&mytel=" + Uri.EscapeDataString(mytel.ToString())));
+                await client.ConnectAsync(new Uri("wss://" + webhookServer + "?id=" + Uri.EscapeDataString(auth_key) + "&mytel=" + Uri.EscapeDataString(mytel)));
                 this.ConnectionState(this, new ConnectionEventArgs(true));
             }
             catch
