@@ -4,9 +4,6 @@ using PhoneNumbers;
 using RestSharp;
 using RestSharp.Authenticators;
 using System;
-using System.Net.Http;
-using System.Net.Security;
-using System.Security.Cryptography.X509Certificates;
 using System.Web;
 
 namespace DatevConnector.Webhook
